@@ -1,0 +1,10 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    /// <summary>
+    /// Turns input hooks on or off.
+    /// </summary>
+    public interface IHooksManager
+    {
+        void Toggle(bool active);
+    }
+}

@@ -1,0 +1,16 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    using System.Diagnostics;
+
+    /// <summary>
+    /// Process access kept behind an interface so it can be replaced.
+    /// </summary>
+    public interface IOsServices
+    {
+        Process GetCurerntProcess();
+
+        Process Run(ProcessStartInfo startInfo);
+
+        string[] GetCurrentProcessCommandLineArgs();
+    }
+}
