@@ -9,7 +9,7 @@ namespace SelmeNex.Domain.Services.Application.App
     /// Loads and shows the configured modules, and on unload disposes them before running exit
     /// actions and the restart or cleanup path.
     /// </summary>
-    public class ReplayAppModuleBoostrapper : AppModuleBootstrapper
+    public class ReplayAppModuleBoostrapper : AppModuleBootstrapper, IAppModuleLoader
     {
         private readonly IAppModule[] _modules;
         private readonly IContainer _container;

@@ -1,7 +1,6 @@
 using SelmeNex.Common;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
-using SelmeNex.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
@@ -21,7 +20,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public RemoteConnection Connection { get; private set; }
 
         private readonly List<IDisposable> _resources = new List<IDisposable>();
-        private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.NotConnected);
+        private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.Discovery);
         public IObservable<RemoteConnectionStatus> Status => _status.DistinctUntilChanged();
 
         public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliably)

@@ -80,7 +80,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 TryConnection = shouldConnect,
                 Connection = whenToConnect
                     .Do(c => _status.OnNext(c.Status.Value()))
-                    .Where(c => c.Status.Value() > RemoteConnectionStatus.HandShake)
+                    .Where(c => c.Status.Value() > RemoteConnectionStatus.Handshaking)
                     .Do(StopOtherAttemptsUntilConnectionLostTo)
                     .Subscribe()
             };
@@ -178,7 +178,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public void ReActivateAllAttemptsToSearch()
         {
             Scheduler.Schedule(ReplayToRemoteBuisnessWorkflow.CurrentThreadScheduler, () =>
-                PairedHost.OnNext(new RemoteConnection().UpdateStatus(RemoteConnectionStatus.Idle))
+                PairedHost.OnNext(new RemoteConnection().UpdateStatus(RemoteConnectionStatus.Discovery))
             );
 
             foreach(var attempt in _pairAttempts) {

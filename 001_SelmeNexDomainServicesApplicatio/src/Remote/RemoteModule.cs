@@ -3,13 +3,11 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Helpers;
-using SelmeNex.Domain.Services.Application.Win;
-using SelmeNex.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Reactive.Linq;
 using StructureMap;
-using SelmeNex.Domain.Services.Application.Properties;
 
 namespace SelmeNex.Domain.Services.Application.Remote
 {
@@ -20,6 +18,26 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public RemoteModule()
         {
             Configure(this);
+        }
+
+        /// <summary>
+        /// Registers the Remote module's classes; the stores, the client and the reliability
+        /// manager are shared so that every user sees the same state.
+        /// </summary>
+        public override void Configure(IRegistry cfg)
+        {
+            cfg.For<IRemoteClientConfigManager>().Use<RemoteClientConfigManager>().Singleton();
+            cfg.For<IRemoteClient>().Use<RemoteClient>().Singleton();
+            cfg.For<IReplayApp>().Use<ReplayApp>().Singleton();
+            cfg.For<IRemoteServiceClientFactory>().Use<RemoteServiceClientFactory>();
+            cfg.For<IRemoteServiceManager>().Use<SocketIORemoteServiceManager>();
+            cfg.For<ISocketIOClientFactory>().Use<SocketIOClientFactory>();
+            cfg.For<ISSDPFactory>().Use<RssdpFactory>();
+            cfg.For<IHttpClientWithProxyFactory>().Use<HttpClientWithProxyFactory>().Singleton();
+            cfg.For<HttpClient>().Use(c => c.GetInstance<IHttpClientWithProxyFactory>().Create());
+            cfg.For<IAppReliabilityManager>().Use<AppReliabilityManager>().Singleton();
+            cfg.For<IRequireProxyCredentials>().Add<SocketIOAndHttpProxyAuthHandler>();
+            cfg.For<IIPAddressProvider>().Use<WindowsIpAddress>();
         }
 
         /// <summary>

@@ -1,7 +1,5 @@
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
-using SelmeNex.Interfaces;
-using SelmeNex.Domain.Services.Application.Remote.SDK;
 using System;
 using Rssdp;
 using System.Reactive.Linq;

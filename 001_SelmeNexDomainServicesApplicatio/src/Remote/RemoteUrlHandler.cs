@@ -1,6 +1,5 @@
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
-using SelmeNex.Interfaces;
 using System;
 
 namespace SelmeNex.Domain.Services.Application.Remote

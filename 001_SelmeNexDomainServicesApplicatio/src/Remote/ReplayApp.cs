@@ -1,10 +1,8 @@
 using SelmeNex.Common;
-using SelmeNex.Common.Models;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Helpers;
-using SelmeNex.Interfaces;
 using System;
 using System.IO;
 using System.Linq;

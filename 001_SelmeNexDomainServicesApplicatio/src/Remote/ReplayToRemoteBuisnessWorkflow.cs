@@ -96,7 +96,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                          .CatchAndSignal(onError,
                              e => Logger.LogError("ConnectOrSignal: A connection to this remote failed", host, e))
                          .Select(client => new RemoteConnection {Host = host, Api = client}
-                                               .UpdateStatus(RemoteConnectionStatus.Connecting)
+                                               .UpdateStatus(RemoteConnectionStatus.Handshaking)
                                                .UpdateCfg(cfg))
                          .Delay(TimeSpan.FromSeconds(2), Scheduler)
                          .SelectMany(connection =>
@@ -139,7 +139,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                              .FirstOrDefaultAsync();
             };
 
-            return pairingAccepted().Merge(pairingRejected()).StartWith(RemoteConnectionStatus.Connecting);
+            return pairingAccepted().Merge(pairingRejected()).StartWith(RemoteConnectionStatus.Handshaking);
         }
 
         public static IObservable<RemoteConnectionStatus> StartPairingWorkflow(RemoteConnection remote)
@@ -150,12 +150,12 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
                 // Captured so a failed preparation check still reports Paired rather than
                 // Connecting.
-                var status = RemoteConnectionStatus.Connecting;
+                var status = RemoteConnectionStatus.Handshaking;
                 return TryToPair(remote).ContinueWith(result =>
                 {
                     // A refused pair stops here; preparation is checked only once paired.
-                    if (result.Result == RemoteConnectionStatus.NotPaired)
-                        return Task.FromResult(RemoteConnectionStatus.NotPaired);
+                    if (result.Result == RemoteConnectionStatus.UnPaired)
+                        return Task.FromResult(RemoteConnectionStatus.UnPaired);
 
                     status = RemoteConnectionStatus.Paired;
                     Logger.LogInfo($"Checking if we are prepared using {remote.Configuration.PreparedWith}", remote.Host);
@@ -192,7 +192,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
             api.PrepareForTestRequested()
                 .Do(testPkg => Logger.LogInfo("Test package recevied", remote.Host))
-                .Do(_ => remote.UpdateStatus(RemoteConnectionStatus.PreparingForTest))
+                .Do(_ => remote.UpdateStatus(RemoteConnectionStatus.Preparing))
                 .SelectMany(pkg => replay.PrepareWith(pkg))
                 .If(didPrepare => didPrepare, _ => remote.UpdateStatus(RemoteConnectionStatus.Prepared))
                 .If(didPrepare => !didPrepare, _ => remote.UpdateStatus(RemoteConnectionStatus.Paired))
@@ -223,7 +223,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         {
             return remote.Api.TryToPair().ContinueWith(resp =>
             {
-                var status = resp.Result.IsPaired ? RemoteConnectionStatus.Paired : RemoteConnectionStatus.NotPaired;
+                var status = resp.Result.IsPaired ? RemoteConnectionStatus.Paired : RemoteConnectionStatus.UnPaired;
                 // The reported name is kept whatever the pairing result.
                 remote.UpdateName(resp.Result.Name);
                 return status;

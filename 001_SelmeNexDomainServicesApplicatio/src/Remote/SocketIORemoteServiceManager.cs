@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using SelmeNex.Common.Analyser;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Interfaces.Receiver;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.Helpers;
 using Quobject.SocketIoClientDotNet.Client;

@@ -2,7 +2,6 @@ using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using SelmeNex.Common.Analyser;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Interfaces.Receiver;
 using Quobject.SocketIoClientDotNet.Client;
 
 namespace SelmeNex.Domain.Services.Application.Remote

@@ -6,8 +6,10 @@ namespace SelmeNex.Domain.Interfaces.Remote
     public enum RemoteConnectionStatus
     {
         Discovery,
-        Handshaking,
+        Disconnected,
         UnPaired,
+        Handshaking,
+        Completed,
         Paired,
         Preparing,
         Prepared,
