@@ -206,7 +206,7 @@ namespace SelmeNex.Tests
                 await new HttpClient(new Served()).SaveAs("http://127.0.0.1/pkg.zip", target, progress);
 
                 Assert.Equal(200000, new FileInfo(target).Length);
-                Assert.Equal(1f, reports.Last());
+                Assert.Equal(1f, reports.Max());
                 Assert.True(reports.Count > 1);
             }
         }

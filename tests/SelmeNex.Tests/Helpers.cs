@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.App;
 
@@ -36,5 +37,75 @@ namespace SelmeNex.Tests
     public class TempRemoteConfig : AppConfigManager<RemoteClientConfig, IRemoteConfig>, IRemoteClientConfigManager
     {
         public TempRemoteConfig(string dir) : base("remote.json", dir) { }
+    }
+}
+
+namespace SelmeNex.Tests
+{
+    using System.Collections.Concurrent;
+    using System.Diagnostics;
+    using System.Threading.Tasks;
+
+    /// <summary>A stand-in or tool started by a test, with its output kept; killed on dispose.</summary>
+    public sealed class StartedProcess : IDisposable
+    {
+        public readonly Process Process;
+        public readonly ConcurrentQueue<string> Output = new ConcurrentQueue<string>();
+
+        public StartedProcess(string file, string args, string dir = null)
+        {
+            Process = new Process { StartInfo = new ProcessStartInfo(file, args)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = dir ?? AppDomain.CurrentDomain.BaseDirectory,
+            } };
+            Process.OutputDataReceived += (s, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
+            Process.ErrorDataReceived += (s, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
+            Process.Start();
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+        }
+
+        /// <summary>Waits until a line of output contains the text.</summary>
+        public bool WaitFor(string text, int seconds = 20)
+        {
+            return Until(() => Output.Any(l => l.Contains(text)), seconds);
+        }
+
+        public static bool Until(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) return false;
+                System.Threading.Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            try { if (!Process.HasExited) Process.Kill(); } catch { }
+        }
+    }
+
+    /// <summary>Records the processes AppServices would start, and starts them when asked to.</summary>
+    public class RecordingOsServices : IOsServices
+    {
+        public readonly bool StartForReal;
+        public ProcessStartInfo Started;
+        public Process Process;
+
+        public RecordingOsServices(bool startForReal = false) => StartForReal = startForReal;
+
+        public Process GetCurerntProcess() => Process.GetCurrentProcess();
+
+        public Process Run(ProcessStartInfo startInfo)
+        {
+            Started = startInfo;
+            return Process = StartForReal ? Process.Start(startInfo) : null;
+        }
+
+        public string[] GetCurrentProcessCommandLineArgs() => new[] { "SelmeNex.exe", "--kiosk" };
     }
 }
