@@ -58,6 +58,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
             // call in the process uses TLS 1.2 only.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
+            // The socket.io polling transport starts each request before the previous one has let go
+            // of its connection, so any limit of connections per host stalls it after a while.
+            System.Net.ServicePointManager.DefaultConnectionLimit = int.MaxValue;
+
             // Process-wide callback; every HTTPS connection made after this point is validated by
             // the pinning check, not just remote traffic.
             System.Net.ServicePointManager.ServerCertificateValidationCallback= new RemoteCertificatePinning().IsValid;

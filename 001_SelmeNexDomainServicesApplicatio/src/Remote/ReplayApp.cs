@@ -158,12 +158,12 @@ namespace SelmeNex.Domain.Services.Application.Remote
         }
 
         /// <summary>
-        /// Treats a second character of ':' as a drive path, e.g. "C:\p.zip"; a string shorter than
-        /// two characters is not local.
+        /// Treats a second character of ':' as a drive path, e.g. "C:\p.zip", and an existing file
+        /// at a rooted path, such as the backup package where paths have no drive, as local.
         /// </summary>
         private bool IsLocalTestPackage(string packageUrl)
         {
-            return packageUrl.Skip(1).Take(1).FirstOrDefault() == ':';
+            return packageUrl.Skip(1).Take(1).FirstOrDefault() == ':' || (Path.IsPathRooted(packageUrl) && File.Exists(packageUrl));
         }
 
         /// <summary>
