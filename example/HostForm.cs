@@ -19,6 +19,7 @@ namespace SelmeNex.Example
         public readonly Label Address = new Label { Dock = DockStyle.Top, Height = 40 };
         public readonly Label LockStatus = new Label { Dock = DockStyle.Top, Height = 24 };
         public readonly TextBox RemoteCode = new TextBox { Dock = DockStyle.Fill };
+        public readonly Button Connect = new Button { Text = "Connect", Dock = DockStyle.Right };
 
         public HostForm(IReplayBrowser browser, ILockedDownBrowserService lockService, IRemoteClient remote,
             IRemoteClientConfigManager remoteCfg, IReplayAppConfigManager appCfg)
@@ -27,11 +28,10 @@ namespace SelmeNex.Example
             _defaultUrls = new DefaultAppUrlHandler(appCfg);
             Text = "SelmeNex";
             ClientSize = new Size(640, 140);
-            var connect = new Button { Text = "Connect", Dock = DockStyle.Right };
-            connect.Click += (s, e) => remote.Connect(RemoteCode.Text.Trim());
+            Connect.Click += (s, e) => remote.Connect(RemoteCode.Text.Trim());
             var codeRow = new Panel { Dock = DockStyle.Top, Height = 28 };
             codeRow.Controls.Add(RemoteCode);
-            codeRow.Controls.Add(connect);
+            codeRow.Controls.Add(Connect);
             codeRow.Controls.Add(new Label { Text = "Remote code:", Dock = DockStyle.Left, Width = 90 });
             Controls.Add(codeRow);
             Controls.Add(LockStatus);

@@ -46,7 +46,7 @@ namespace SelmeNex.Example
         /// </summary>
         public static IContainer BuildContainer(Action<ConfigurationExpression> overrides = null)
         {
-            return new Container(c =>
+            var container = new Container(c =>
             {
                 c.AddRegistry(new RemoteModule());
                 c.For<IReplayAppConfigManager>().Use<ReplayAppConfigManager>().Singleton();
@@ -60,8 +60,10 @@ namespace SelmeNex.Example
                 c.For<IAppServices>().Use<AppServices>().Singleton();
                 c.For<IOsServices>().Use<WindowsOsServices>();
                 c.For<HostForm>().Use<HostForm>().Singleton();
-                overrides?.Invoke(c);
             });
+            if (overrides != null)
+                container.Configure(overrides);
+            return container;
         }
 
         private static IAppForm CreateForm(Type type, System.Collections.Generic.IDictionary<string, object> args)

@@ -56,7 +56,7 @@ namespace SelmeNex.Tests
         {
             Process = new Process { StartInfo = new ProcessStartInfo(file, args)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
                 WorkingDirectory = dir ?? AppDomain.CurrentDomain.BaseDirectory,
             } };
             Process.OutputDataReceived += (s, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
@@ -64,6 +64,13 @@ namespace SelmeNex.Tests
             Process.Start();
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
+        }
+
+        /// <summary>Types a line at the process's console.</summary>
+        public void Type(string line)
+        {
+            Process.StandardInput.WriteLine(line);
+            Process.StandardInput.Flush();
         }
 
         /// <summary>Waits until a line of output contains the text.</summary>
