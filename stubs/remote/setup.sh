@@ -2,7 +2,8 @@
 # Setup for the remote stand-in: makes a local CA and a certificate for localhost,
 # selmenex-remote.test and 127.0.0.1, adds the CA to the machine's trust store and to Mono's, and
 # builds the password-protected test package (data/packages/test.zip, password "secret") from
-# package/. Needs root, openssl, zip and mono (cert-sync).
+# package/, and maps selmenex-remote.test to 127.0.0.1 in /etc/hosts (for runs behind a proxy, which
+# passes loopback addresses by). Needs root, openssl, zip and mono (cert-sync).
 set -eu
 cd "$(dirname "$0")"
 mkdir -p data/packages
@@ -19,5 +20,6 @@ fi
 cp data/ca.crt /usr/local/share/ca-certificates/selmenex-stand-in-ca.crt
 update-ca-certificates >/dev/null 2>&1
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
+grep -q selmenex-remote.test /etc/hosts || echo "127.0.0.1 selmenex-remote.test" >> /etc/hosts
 rm -f data/packages/test.zip
 (cd package && zip -q -r -P secret ../data/packages/test.zip .)
