@@ -49,6 +49,9 @@ namespace SelmeNex.Tests
     /// <summary>A stand-in or tool started by a test, with its output kept; killed on dispose.</summary>
     public sealed class StartedProcess : IDisposable
     {
+        /// <summary>The repository's stubs/ folder, seen from the test output folder.</summary>
+        public static readonly string Stubs = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+
         public readonly Process Process;
         public readonly ConcurrentQueue<string> Output = new ConcurrentQueue<string>();
 

@@ -18,9 +18,8 @@ namespace SelmeNex.Tests
     public class ProxyTests : IDisposable
     {
         private const string Package = "https://selmenex-remote.test:8443/packages/test.zip";
-        private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
-        private readonly StartedProcess _proxy = new StartedProcess("node", "proxy.js 3129 alice s3cret", Path.Combine(Stubs, "proxy"));
-        private readonly StartedProcess _remote = new StartedProcess("node", "server.js", Path.Combine(Stubs, "remote"));
+        private readonly StartedProcess _proxy = new StartedProcess("node", "proxy.js 3129 alice s3cret", Path.Combine(StartedProcess.Stubs, "proxy"));
+        private readonly StartedProcess _remote = new StartedProcess("node", "server.js", Path.Combine(StartedProcess.Stubs, "remote"));
         private readonly IWebProxy _defaultProxy = WebRequest.DefaultWebProxy;
         private readonly TestDialog _dialog = new TestDialog();
         private readonly IContainer _container;

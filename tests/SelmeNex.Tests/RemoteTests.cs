@@ -15,7 +15,7 @@ namespace SelmeNex.Tests
     /// </summary>
     public class RemoteTests : IDisposable
     {
-        private static readonly string StandIn = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/remote"));
+        private static readonly string StandIn = Path.Combine(StartedProcess.Stubs, "remote");
         private readonly TempDir _dir = new TempDir();
         private readonly List<IDisposable> _started = new List<IDisposable>();
         private readonly TempRemoteConfig _remoteConfig;
