@@ -88,6 +88,22 @@ namespace SelmeNex.Tests
             }
         }
 
+        [Fact]
+        public async Task A_407_before_the_host_window_shows_prompts_once_it_does()
+        {
+            _dialog.Answer = DialogResult.OK;
+            using (var container = Program.BuildContainer(c => c.For<IFormFactory>().Use(new FormFactory((type, args) => _dialog))))
+            {
+                var retry = container.GetInstance<IAppReliabilityManager>()
+                    .ShouldRetryWebSocket("xhr poll error: The remote server returned an error: (407) Proxy Authentication Required.");
+                await Task.Delay(2500);
+                container.GetInstance<IAppModuleLoader>().Show(new TestHost());
+
+                Assert.True(await retry);
+                Assert.Equal(1, _dialog.Shown);
+            }
+        }
+
         /// <summary>A host and a prompt without windows, so no WinForms context captures the test's awaits.</summary>
         private class TestHost : IAppForm
         {

@@ -159,9 +159,8 @@ namespace SelmeNex.Domain.Services.Application.App
 
         private IObservable<IAppForm> WhenAppHostReady()
         {
-            // Emits the host once, after 1 second. If it is still null, FirstOrDefaultAsync yields
-            // null and nothing polls again.
-            var hostPoller = Observable.Timer(TimeSpan.FromSeconds(1), ReplayToRemoteBuisnessWorkflow.Scheduler)
+            // Polls the host every second until the first one that is not null.
+            var hostPoller = Observable.Interval(TimeSpan.FromSeconds(1), ReplayToRemoteBuisnessWorkflow.Scheduler)
                 .Select(_ => _app.Host);
 
             return hostPoller
