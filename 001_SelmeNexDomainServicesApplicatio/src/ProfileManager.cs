@@ -162,7 +162,7 @@ namespace SelmeNex.Domain.Services.Application
             // Files are zipped from copies in a fresh temp folder. The finally block removes that
             // folder even when saving fails.
             var tempDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            using (var zipFile = new ZipFile(dstPath))
+            using (var zipFile = new ZipFile())
             {
                 zipFile.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                 zipFile.Password = string.IsNullOrEmpty(password) ? null : password;
@@ -200,7 +200,7 @@ namespace SelmeNex.Domain.Services.Application
                         // root. Top-level files get an empty folder.
                         zipFile.AddFile(tempFile, Path.GetDirectoryName(tempFile)?.Substring(tempDir.Length).TrimStart('/', '\\'));
                     }
-                    zipFile.Save();
+                    zipFile.Save(dstPath);
                 }
                 finally
                 {

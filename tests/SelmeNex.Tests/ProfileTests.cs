@@ -40,6 +40,7 @@ namespace SelmeNex.Tests
             var zip = Path.Combine(_root.Path, "export.zip");
             float last = 0;
 
+            await _profiles.ExportAsync(zip, "pw", null, CancellationToken.None, default(PauseToken));
             await _profiles.ExportAsync(zip, "pw", p => last = p, CancellationToken.None, default(PauseToken));
             var imported = await _profiles.ImportAsync(zip, "pw", null, CancellationToken.None);
 
