@@ -2,7 +2,8 @@
 // package and locks them. socket.io 2.x (the protocol the device's client library speaks) over
 // HTTPS on 127.0.0.1 (port REMOTE_PORT, 8443 by default), with the certificate setup.sh makes. It
 // answers SSDP searches on 127.0.0.1:SSDP_PORT (1900) with its URL (https://REMOTE_HOST:port/),
-// serves data/packages/*.zip and POST /prepare, and sends commands typed at its console:
+// serves data/packages/*.zip and POST /prepare, and sends commands typed at its console to the
+// device that last advertised itself:
 //   accept | reject | prepare [package] [password] [startUrl] [shouldClean] | lock | unlock |
 //   secondary <ip> [promoted] | unpair
 // It prints every request and ack it gets.
@@ -49,9 +50,9 @@ const server = https.createServer({
 
 const io = require('socket.io')(server);
 io.on('connection', socket => {
-    device = socket;
     console.log(`Device connected (${socket.id})`);
     socket.on('replay.advertise', (request, ack) => {
+        device = socket;
         console.log(`Advertise: ${JSON.stringify(request)}`);
         ack(paired, name);
     });
