@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reactive.Linq;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.Remote;
@@ -112,6 +113,8 @@ namespace SelmeNex.Tests
 
             _remote.Type("reject");
             Reaches(RemoteConnectionStatus.Disconnected);
+            Assert.False(StartedProcess.Until(() => _remote.Output.Count(l => l.StartsWith("Advertise:")) > 1, 6));
+            Assert.Equal(RemoteConnectionStatus.Disconnected, _status);
             Assert.False(_remoteConfig.Get().IsParied);
             Assert.Null(_remoteConfig.Get().RemoteUrl);
         }

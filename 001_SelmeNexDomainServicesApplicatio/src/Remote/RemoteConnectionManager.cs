@@ -38,9 +38,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
         private readonly int AttemptsBeforeTryAll = 4;
         private int CurrentFailedAttemptCount = 0;
         /// <summary>
-        /// Disposable.Empty, so the loss watchers added later are not released by this field.
+        /// Holds the loss watchers added on each pairing, released on Dispose.
         /// </summary>
-        private readonly IDisposable _connectionLostWatcher = Disposable.Empty;
+        private readonly IDisposable _connectionLostWatcher = new CompositeDisposable();
 
         public RemoteConnectionManager(IRemoteServiceClientFactory remote, IReplayApp replay, IRemoteConfig cfg,IAppReliabilityManager reliability)
         {
@@ -92,7 +92,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
         public IObservable<RemoteConnection> ConnectWhen(string host, ISubject<bool> connectOrSleep)
         {
-            IDisposable resource = Disposable.Empty;
+            IDisposable resource = new CompositeDisposable();
             // Called by the workflow when a connection fails, so the attempt can be scheduled to
             // retry.
             Action retry = () => {
@@ -193,12 +193,16 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 return Unit.Default;
             });
 
-            // Rejection also puts this host's own attempt to sleep, so the search that follows
-            // skips it until TryPairWith is called again.
+            // Rejection forgets this host's attempt before putting it to sleep, so the search that
+            // follows (also the one its own disconnect starts) skips it until TryPairWith is called
+            // again.
             var pairingReject = remote.Api.PairingRejected().Do(_ => {
                 Logger.LogInfo("Forgetting about host. Pairing has been rejected.", remote.Host);
                 _pairedWithHost = default(string);
-                _pairAttempts[remote.Host].TryConnection.OnNext(false);
+                var attempt = _pairAttempts[remote.Host];
+                _pairAttempts.Remove(remote.Host);
+                attempt.TryConnection.OnNext(false);
+                attempt.Connection.Dispose();
             });
 
             // Completes on the first loss, whether a disconnect or a rejection, so each pairing
