@@ -1,6 +1,7 @@
 // Stand-in for the Rssdp library's device locator (the package is not served here): sends a real
 // SSDP M-SEARCH over UDP to SSDP_ENDPOINT (127.0.0.1:1900 when unset) and raises DeviceAvailable
-// once per answering device, with its LOCATION header as DescriptionLocation.
+// once per answering device whose type (ST) passes NotificationFilter, with its LOCATION header as
+// DescriptionLocation.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -95,6 +96,9 @@ namespace Rssdp
             }
 
             if (!headers.TryGetValue("LOCATION", out var location) || !Uri.TryCreate(location, UriKind.Absolute, out var uri))
+                return;
+            headers.TryGetValue("ST", out var type);
+            if (!string.IsNullOrEmpty(NotificationFilter) && NotificationFilter != "ssdp:all" && type != NotificationFilter)
                 return;
             headers.TryGetValue("USN", out var usn);
             bool isNew;

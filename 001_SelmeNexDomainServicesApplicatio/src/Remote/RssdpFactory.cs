@@ -15,7 +15,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             {
                 var deviceLocator = new SsdpDeviceLocator
                 {
-                    NotificationFilter = "upnp:rootdevice"
+                    NotificationFilter = filter
                 };
                 deviceLocator.DeviceAvailable += (sender, args) =>
                 {
