@@ -69,12 +69,15 @@ namespace SelmeNex.Domain.Services.Application.App
 
 		public TGetConfig Get()
 		{
-			// Not locked, so concurrent first calls may each read the file.
-			if (_config == null)
+			// Locked, so concurrent first calls read the file once and a Modify is not overwritten.
+			lock (_syncObj)
 			{
-				_config = LoadConfig<TConfig>(_configFilePath);
+				if (_config == null)
+				{
+					_config = LoadConfig<TConfig>(_configFilePath);
+				}
+				return _config;
 			}
-			return _config;
 		}
 
 		/// <summary>

@@ -30,7 +30,7 @@ namespace SelmeNex.Domain.Services.Application.App
             var startInfo = process.StartInfo;
             startInfo.FileName = System.Windows.Forms.Application.ExecutablePath;
             var args = _osServices.GetCurrentProcessCommandLineArgs().Skip(1).Concat(new[] { "--is-restart" });
-            startInfo.Arguments = string.Join(" ", args);
+            startInfo.Arguments = string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
             
             // The non-public ExitInternal is invoked by reflection. If it is not found, the
             // null-conditional skips the call and the new process still starts.

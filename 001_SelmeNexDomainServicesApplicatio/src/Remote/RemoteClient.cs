@@ -59,6 +59,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             };
 
             useConnectionManagerStatus();
+            Disposable.Create(() => statusSub.Dispose()).DisposedBy(_resources);
 
             ReplayToRemoteBuisnessWorkflow.SearchAndConnect(
                     conMan, _remote, _clientCfgProvider, _replay, _cfgProvider)
@@ -79,8 +80,8 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     Logger.LogInfo($"Status of new connection: {c.Status.Value()}", c.Host);
                     _replay.SetupRemoteChannel(c.Api?.Messages);
 
-                    // The previous subscription is not disposed here, so status also keeps coming
-                    // from the manager but only below Completed.
+                    // The manager's status feed is dropped until a connection in progress comes again.
+                    statusSub.Dispose();
                     statusSub = c.Status.Subscribe(s => _status.OnNext(s));
 
                 })

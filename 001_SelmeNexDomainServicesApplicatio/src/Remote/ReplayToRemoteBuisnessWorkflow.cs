@@ -66,7 +66,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 }
 
                 replay.Pair(connection.Host);
-            }).Select(connection => connection.UpdateCfg(remoteCfg)).Finally(() => discoveryAndHandshake.Dispose());
+            }).Select(connection => connection.UpdateCfg(remoteCfg)).Finally(() => { discoveryAndHandshake.Dispose(); cmdListener.Dispose(); });
 
         }
 
