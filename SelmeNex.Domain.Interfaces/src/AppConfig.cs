@@ -39,60 +39,60 @@ namespace SelmeNex.Domain.Interfaces
             var time = DateTime.Now;
             long ticks = time.Ticks;
             int i = 10;
-            var bytes = new string[i];
+            var idChars = new string[i];
             string chars = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
             Random random = new Random(GetRandomSeed(ticks));
 
             for (int loop = 0; loop < 2; loop++)
             {
-                bytes[--i] = chars.Substring(random.Next(0, chars.Length), 1);
+                idChars[--i] = chars.Substring(random.Next(0, chars.Length), 1);
             }
 
             random = new Random(GetRandomSeed(ticks));
             for (int loop = 0; loop < 2; loop++)
             {
-                bytes[--i] = chars.Substring(random.Next(0, chars.Length), 1);
+                idChars[--i] = chars.Substring(random.Next(0, chars.Length), 1);
             }
 
             random = new Random(GetRandomSeed(ticks));
             for (int loop = 0; loop < 2; loop++)
             {
-                bytes[--i] = chars.Substring(random.Next(0, chars.Length), 1);
+                idChars[--i] = chars.Substring(random.Next(0, chars.Length), 1);
             }
 
             random = new Random(GetRandomSeed(ticks));
             for (int loop = 0; loop < 2; loop++)
             {
-                bytes[--i] = chars.Substring(random.Next(0, chars.Length), 1);
+                idChars[--i] = chars.Substring(random.Next(0, chars.Length), 1);
             }
 
             random = new Random(GetRandomSeed(ticks));
             for (int loop = 0; loop < 2; loop++)
             {
-                bytes[--i] = chars.Substring(random.Next(0, chars.Length), 1);
+                idChars[--i] = chars.Substring(random.Next(0, chars.Length), 1);
             }
 
             // All ten slots are filled by the five rounds, because 5 × 2 = 10 decrements of i.
-            return string.Join("", bytes);
+            return string.Join("", idChars);
         }
                
 
         /// <summary>
         /// Each call blocks for at least 20 ms, so one id costs at least about 100 ms.
         /// </summary>
-        private static int GetRandomSeed(long StartTicks)
+        private static int GetRandomSeed(long startTicks)
         {
             Thread.Sleep(20);
-            int iSeed = DateTime.Now.Millisecond;
+            int seed = DateTime.Now.Millisecond;
             Thread.Sleep(0);
 
-            var time = new TimeSpan(DateTime.Now.Ticks - StartTicks);
+            var time = new TimeSpan(DateTime.Now.Ticks - startTicks);
 
             // The seed is the current millisecond times the elapsed ticks. If that product does
             // not fit in an int, TryParse fails and the seed becomes 0.
-            int.TryParse($"{DateTime.Now.Millisecond * time.Ticks}", out iSeed);
+            int.TryParse($"{DateTime.Now.Millisecond * time.Ticks}", out seed);
 
-            return iSeed;
+            return seed;
         }
 
     }

@@ -7,7 +7,7 @@ namespace SelmeNex.Domain.Interfaces
     /// </summary>
     public interface IOsServices
     {
-        Process GetCurerntProcess();
+        Process GetCurrentProcess();
 
         Process Run(ProcessStartInfo startInfo);
 

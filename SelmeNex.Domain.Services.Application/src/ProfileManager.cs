@@ -136,7 +136,7 @@ namespace SelmeNex.Domain.Services.Application
         /// </summary>
         public bool Clear()
         {
-            var rss = Cleaner.CleanDirectory(GetProfileDirs().Select(d => d.Path).ToArray());
+            var failed = Cleaner.CleanDirectory(GetProfileDirs().Select(d => d.Path).ToArray());
             if (File.Exists(_profilesRootPath + "/Visited Links"))
             {
                 try
@@ -145,10 +145,10 @@ namespace SelmeNex.Domain.Services.Application
                 }
                 catch (Exception)
                 {
-                    rss = true;
+                    failed = true;
                 }
             }
-            return !rss;
+            return !failed;
         }
 
         #region Tasks implementations

@@ -108,7 +108,7 @@ namespace SelmeNex.Tests
 
         public RecordingOsServices(bool startForReal = false) => StartForReal = startForReal;
 
-        public Process GetCurerntProcess() => Process.GetCurrentProcess();
+        public Process GetCurrentProcess() => Process.GetCurrentProcess();
 
         public Process Run(ProcessStartInfo startInfo)
         {

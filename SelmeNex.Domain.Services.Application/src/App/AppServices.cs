@@ -25,7 +25,7 @@ namespace SelmeNex.Domain.Services.Application.App
         /// </summary>
         public void RestartApp()
         {
-            var process = _osServices.GetCurerntProcess();
+            var process = _osServices.GetCurrentProcess();
             
             var startInfo = process.StartInfo;
             startInfo.FileName = System.Windows.Forms.Application.ExecutablePath;
@@ -45,7 +45,7 @@ namespace SelmeNex.Domain.Services.Application.App
         /// </summary>
         public void CleanCache()
         {
-            var process = _osServices.GetCurerntProcess();
+            var process = _osServices.GetCurrentProcess();
             
             var startInfo = process.StartInfo;
             startInfo.CreateNoWindow = true;

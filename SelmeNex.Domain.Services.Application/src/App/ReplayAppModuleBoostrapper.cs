@@ -16,18 +16,18 @@ namespace SelmeNex.Domain.Services.Application.App
         private readonly IFormFactory _formFactory;
         private readonly IAppServices _appServices;
         private readonly IReplayAppConfigManager _appConfigManager;
-        private readonly ISelmeNexServiceClient _jrServiceClient;
+        private readonly ISelmeNexServiceClient _serviceClient;
         private readonly List<IDisposable> _resources = new List<IDisposable>();
         public IAppForm Host { get; private set; }
 
         public ReplayAppModuleBoostrapper(IAppModule[] modules, IContainer container,
-            IFormFactory formFactory, ISelmeNexServiceClient jrServiceClient,
+            IFormFactory formFactory, ISelmeNexServiceClient serviceClient,
             IReplayAppConfigManager appConfigManager, IAppServices appServices) : base(modules, container)
         {
             _modules = modules;
             _container = container;
             _formFactory = formFactory;
-            _jrServiceClient = jrServiceClient;
+            _serviceClient = serviceClient;
             _appConfigManager = appConfigManager;
             _appServices = appServices;
         }
@@ -99,7 +99,7 @@ namespace SelmeNex.Domain.Services.Application.App
                     if (safeExit)
                     {
                         Logger.LogInfo("Bypassing clean");
-                        _jrServiceClient.RegisterForRestart().Wait();
+                        _serviceClient.RegisterForRestart().Wait();
                         return;
                     }
                     

@@ -9,7 +9,7 @@ namespace SelmeNex.Domain.Services.Application.App
     /// </summary>
     public class WindowsOsServices : IOsServices
     {
-        public Process GetCurerntProcess()
+        public Process GetCurrentProcess()
         {
             return Process.GetCurrentProcess();
         }

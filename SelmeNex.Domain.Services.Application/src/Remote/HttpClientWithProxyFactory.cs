@@ -6,7 +6,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 {
     public class HttpClientWithProxyFactory : IHttpClientWithProxyFactory
     {
-        private readonly IAppReliabilityManager _relaibility;
+        private readonly IAppReliabilityManager _reliability;
         private HttpClient _client;
 
         /// <summary>
@@ -18,14 +18,14 @@ namespace SelmeNex.Domain.Services.Application.Remote
             return _client = _client ?? GetClient();
         }
 
-        public HttpClientWithProxyFactory(IAppReliabilityManager relaibility)
+        public HttpClientWithProxyFactory(IAppReliabilityManager reliability)
         {
-            _relaibility = relaibility;
+            _reliability = reliability;
         }
 
         private HttpClient GetClient()
         {
-            return new HttpClient(_relaibility.HttpHandler) {Timeout = _relaibility.ConnectionTimeout};
+            return new HttpClient(_reliability.HttpHandler) {Timeout = _reliability.ConnectionTimeout};
         }
     }
 }

@@ -16,21 +16,21 @@ namespace SelmeNex.Domain.Services.Application.Remote
         private readonly IReplayAppConfigManager _cfgProvider;
         private readonly IRemoteClientConfigManager _clientCfgProvider;
         private readonly IIPAddressProvider _ipProvider;
-        private readonly IAppReliabilityManager _reliably;
+        private readonly IAppReliabilityManager _reliability;
         public RemoteConnection Connection { get; private set; }
 
         private readonly List<IDisposable> _resources = new List<IDisposable>();
         private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.Discovery);
         public IObservable<RemoteConnectionStatus> Status => _status.DistinctUntilChanged();
 
-        public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliably)
+        public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliability)
         {
             _remote = remote;
             _replay = replay;
             _cfgProvider = cfgProvider;
             _clientCfgProvider = clientCfgProvider;
             _ipProvider = ipProvider;
-            _reliably = reliably;
+            _reliability = reliability;
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             }
 
             RemoteConnectionManager conMan =
-                new RemoteConnectionManager(_remote, _replay, _clientCfgProvider.Get(), _reliably)
+                new RemoteConnectionManager(_remote, _replay, _clientCfgProvider.Get(), _reliability)
                     .DisposedBy(_resources);
 
             IDisposable statusSub = Disposable.Empty;

@@ -25,10 +25,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
         {
             get
             {
-                IReadOnlyAppConfig onedir = _replayCfg.Get();
+                IReadOnlyAppConfig replay = _replayCfg.Get();
                 IRemoteConfig remote = _remoteCfg.Get();
 
-                if (onedir.StartUrl.IsNullOrWhiteSpace() == false ||
+                if (replay.StartUrl.IsNullOrWhiteSpace() == false ||
                     remote.StartUrl.IsNullOrWhiteSpace() ||
                     remote.StartupPath.IsNullOrWhiteSpace()
                 )

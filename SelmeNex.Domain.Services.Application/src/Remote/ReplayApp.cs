@@ -29,7 +29,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
         public static string BackupPackageCfg => BackupPackageFilename.Replace(".zip", ".json");
 
-        public static string AppPrepationDirectory => Path.Combine(AppWorkingDirectory, "PreparationTemp");
+        public static string AppPreparationDirectory => Path.Combine(AppWorkingDirectory, "PreparationTemp");
 
         private readonly IProfileManager _cefProfile;
         private readonly IReplayBrowser _browser;
@@ -170,13 +170,13 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// Local paths are used in place; remote paths are downloaded into a GUID-named file in the
         /// preparation directory.
         /// </summary>
-        private IObservable<string> FetchFromUrlOrDisk(string packageTestPackageUrl)
+        private IObservable<string> FetchFromUrlOrDisk(string testPackageUrl)
         {
             CancellationTokenSource cancel = new CancellationTokenSource();
 
-            if (IsLocalTestPackage(packageTestPackageUrl))
+            if (IsLocalTestPackage(testPackageUrl))
             {
-                return Observable.Return(packageTestPackageUrl);
+                return Observable.Return(testPackageUrl);
             }
 
             // The existing backup is removed before a download starts, so a failed download leaves
@@ -190,10 +190,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     new Exception("Connect to remote and pair before preparing"));
             }
 
-            string toWorkingDir = GetOrCreateWorkingDir(AppPrepationDirectory);
+            string toWorkingDir = GetOrCreateWorkingDir(AppPreparationDirectory);
 
             string tempFile = Path.Combine(toWorkingDir, Guid.NewGuid().ToString());
-            string packageUrl = string.Join("/", _cfg.RemoteUrl.TrimEnd('/'), packageTestPackageUrl.TrimStart('/'));
+            string packageUrl = string.Join("/", _cfg.RemoteUrl.TrimEnd('/'), testPackageUrl.TrimStart('/'));
 
             Logger.LogInfo($"Downloading testpackage from {packageUrl} to {tempFile}", _cfg.RemoteUrl);
 
@@ -262,7 +262,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 cfg.StartupPath = null;
             });
 
-            Cleaner.CleanDirectory(AppPrepationDirectory);
+            Cleaner.CleanDirectory(AppPreparationDirectory);
 
             if (restoreBackupOnClean == false)
             {

@@ -23,9 +23,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// candidate is normalised and handed to the manager, and the returned stream tracks the
         /// paired host.
         /// </summary>
-        public static IObservable<RemoteConnection> SearchAndConnect(RemoteConnectionManager mgr, IRemoteServiceClientFactory remote, IRemoteClientConfigManager remotCfgManager, IReplayApp replay, IReplayAppConfigManager cfgProvider)
+        public static IObservable<RemoteConnection> SearchAndConnect(RemoteConnectionManager mgr, IRemoteServiceClientFactory remote, IRemoteClientConfigManager remoteCfgManager, IReplayApp replay, IReplayAppConfigManager cfgProvider)
         {
-            var remoteCfg = remotCfgManager.Get();
+            var remoteCfg = remoteCfgManager.Get();
             mgr.OnPaired(c => {
                 Logger.LogInfo("Newly paired, updating configuration", c.Host);
 

@@ -51,10 +51,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
         {
             // Only the first argument is inspected; a Msg whose action is TestPlayerPrepare is
             // sent over HTTP instead of emitted.
-            var notProxy = data.FirstOrDefault() as Msg;
-            if (notProxy != null && notProxy.action == RemoteApiEvents.TestPlayerPrepare)
+            var msg = data.FirstOrDefault() as Msg;
+            if (msg != null && msg.action == RemoteApiEvents.TestPlayerPrepare)
             {
-                return InvokeHttpPrepare(notProxy);
+                return InvokeHttpPrepare(msg);
             }
             
             var response = new SocketIOResponse();
