@@ -36,8 +36,7 @@ namespace SelmeNex.Domain.Interfaces
         /// </summary>
         private static string GenerateDeviceId()
         {
-            var time = DateTime.Now;
-            long ticks = time.Ticks;
+            long ticks = DateTime.Now.Ticks;
             int i = 10;
             var idChars = new string[i];
             string chars = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
@@ -83,7 +82,7 @@ namespace SelmeNex.Domain.Interfaces
         private static int GetRandomSeed(long startTicks)
         {
             Thread.Sleep(20);
-            int seed = DateTime.Now.Millisecond;
+            int seed;
             Thread.Sleep(0);
 
             var time = new TimeSpan(DateTime.Now.Ticks - startTicks);

@@ -45,12 +45,6 @@ namespace SelmeNex.Domain.Services.Application
 							pattern.IsMatch(WebUtility.UrlDecode(targetPathUri.MakeRelativeUri(new Uri(path, UriKind.Absolute)).ToString())));
 					})
 					.OrderBy(relPath => relPath)
-					.Select(
-						relPath =>
-						{
-							
-							return relPath;
-						})
 					.Select(relPath =>
 					{
 						onProgress?.Invoke(relPath);
@@ -67,8 +61,7 @@ namespace SelmeNex.Domain.Services.Application
 				{
 					var crcBytes = crc.ComputeHash(filesStream);
 
-					var crcStr = Convert.ToBase64String(crcBytes);
-					return crcStr;
+					return Convert.ToBase64String(crcBytes);
 				}
 			}
 		}

@@ -94,11 +94,9 @@ namespace SelmeNex.Domain.Services.Application
 
 		public IEnumerable<string> GetCurrentProhibitedProcessNames()
 		{
-			var prohibitedProcessNames = EnumerateRunningProhibitedProcesses(CancellationToken.None)
+			return EnumerateRunningProhibitedProcesses(CancellationToken.None)
 				.Select(p => p.Name)
 				.Distinct();
-
-			return prohibitedProcessNames;
 		}
 
 		public void CloseProhibitedProcesses()

@@ -116,8 +116,7 @@ namespace SelmeNex.Domain.Services.Application
             // A profile without a record gives null rather than an error.
             if (!File.Exists(filePath))
                 return null;
-            var data = JsonConvert.DeserializeObject<DeviceRecord>(File.ReadAllText(filePath));
-            return data;
+            return JsonConvert.DeserializeObject<DeviceRecord>(File.ReadAllText(filePath));
         }
 
         public Task ExportAsync(string dstPath, string password, Action<float> onProgress, CancellationToken ct, PauseToken pt)

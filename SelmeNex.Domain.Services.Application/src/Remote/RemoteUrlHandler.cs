@@ -36,9 +36,8 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     return null;
                 }
 
-                var results = remote.StartUrl.TrimEnd('/') +
+                return remote.StartUrl.TrimEnd('/') +
                         "/" + remote.StartupPath.TrimStart('/');
-                return results;
             }
         }
 

@@ -370,7 +370,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             TestPackage zipToBackup = new TestPackage
                 (package.Id, BackupPackageFilename, package.Password, package.StartUrl, package.ShouldClean, package.ReportProgress);
 
-            File.WriteAllText(BackupPackageFilename.Replace(".zip", ".json"), zipToBackup.ToJson());
+            File.WriteAllText(BackupPackageCfg, zipToBackup.ToJson());
             if (preparationZip != BackupPackageFilename)
             {
                 try

@@ -234,9 +234,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
         {
             var availableIPs = localIps.CurrentIpV4;
             var codeSegments = new List<string>();
-            foreach (var octet in Regex.Matches(remoteCode, ".{1,2}"))
+            foreach (Match octet in Regex.Matches(remoteCode, ".{1,2}"))
             {
-                codeSegments.Add(Convert.ToInt32((octet as Match)?.Value, 16).ToString());
+                codeSegments.Add(Convert.ToInt32(octet.Value, 16).ToString());
             }
 
             var possibleIps = availableIPs.Where(a =>

@@ -9,10 +9,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// <summary>
         /// Each call opens a new socket for the url and options, wrapped to fit ISocketIO.
         /// </summary>
-        public ISocketIO Create(string url, Quobject.SocketIoClientDotNet.Client.IO.Options options)
+        public ISocketIO Create(string url, IO.Options options)
         {
-            var iosocket = Quobject.SocketIoClientDotNet.Client.IO.Socket(url, options);
-            return new SocketIO(iosocket);
+            return new SocketIO(IO.Socket(url, options));
         }
     }
 }

@@ -88,8 +88,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                                         {
                                             // A non-success status throws here and faults the
                                             // returned task.
-                                            var respMsgSuccess = respMsg.EnsureSuccessStatusCode();
-                                            return respMsgSuccess;
+                                            return respMsg.EnsureSuccessStatusCode();
                                         }),
                                     (respMsg, respMsgSuccess) => new {respMsgSuccess, respMsg}),
                                 a => Observable.FromAsync(() => a.respMsgSuccess.Content.ReadAsStringAsync()),
