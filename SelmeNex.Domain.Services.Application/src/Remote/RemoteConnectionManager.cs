@@ -172,7 +172,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         }
 
         /// <summary>
-        /// Publishes an Idle connection first so subscribers drop the old host, then wakes every
+        /// Publishes a Discovery connection first so subscribers drop the old host, then wakes every
         /// attempt.
         /// </summary>
         public void ReActivateAllAttemptsToSearch()

@@ -117,7 +117,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         }
 
         /// <summary>
-        /// Emits Connecting, then whatever the pairing workflow reports, plus Paired when the
+        /// Emits Handshaking, then whatever the pairing workflow reports, plus Paired when the
         /// remote accepts or Disconnected when it rejects; each accept or reject stream ends after
         /// its first event.
         /// </summary>
@@ -149,7 +149,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 Logger.LogInfo("Attempting to pair", remote.Host);
 
                 // Captured so a failed preparation check still reports Paired rather than
-                // Connecting.
+                // Handshaking.
                 var status = RemoteConnectionStatus.Handshaking;
                 return TryToPair(remote).ContinueWith(result =>
                 {
