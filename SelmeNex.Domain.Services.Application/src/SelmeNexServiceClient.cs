@@ -47,13 +47,13 @@ namespace SelmeNex.Domain.Services.Application
 		/// </summary>
 		public async Task<bool> HasRegisteredForRestart()
 		{
-			var r =	_cfg.Get().ShouldCleanSafe;
+			var registered = _cfg.Get().ShouldCleanSafe;
 			_cfg.Modify(c =>
 				{
 					c.ShouldCleanSafe = false;
 				});
 			
-			return r;
+			return registered;
 		}
 
 		public async Task<bool> HasRegisteredForRestartProper()
